@@ -1,4 +1,5 @@
 using System;
+using SelnoRa.Framework.Geometry;
 
 namespace SelnoRa.Framework
 {

@@ -35,6 +35,12 @@ namespace SelnoRa.Framework
             B = 8 // Course boundary. Used to indicate a break within a single log (possibly multiple (T)ack legs count as a single course.
         }
 
+        // Course elements that a record's Poi can name (0 is start)
+        public enum POI
+        {
+            StartLine = 0
+        }
+
         public enum Total
         {
             Tack = 0, // index for totals accumulated for tacking only

@@ -1,5 +1,4 @@
 using System;
-using SelnoRa.Framework.Util;
 
 namespace SelnoRa.Framework
 {

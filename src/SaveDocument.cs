@@ -7,7 +7,7 @@ namespace SelnoRa.Framework
     /// Writes named XML sections under one root element and sends them back to their restore
     /// callbacks when reading.
     /// </summary>
-    public class SaveDocument : XmlDelegate
+    public class SaveDocument : StreamingXmlReader.XmlDelegate
     {
         private class Section
         {

@@ -7,7 +7,7 @@ namespace SelnoRa.Framework {
     /// Settings are registered in order. CopyFrom matches settings by position, so two groups must
     /// register theirs in the same sequence.
     /// </summary>
-    public abstract class SettingsGroup : XmlDelegate {
+    public abstract class SettingsGroup : StreamingXmlReader.XmlDelegate {
         // holds name/value pairs with functions to get the values from internal state
         // and set internal state from the strings recovered from persistence
 

@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using SelnoRa.Framework.Geometry;
 
 namespace SelnoRa.Framework
 {

@@ -25,7 +25,7 @@ namespace SelnoRa.Framework
 
     public static double LocalizedDistance(double distMeter)
     {
-      if (Settings.DefaultLengthUnits == Settings.LengthUnits.Meters)
+      if (Settings.DefaultLengthUnits == Settings.LengthUnits.Meter)
         return distMeter;
 
       // Example: 100 m returns about 328.08 ft.
@@ -67,7 +67,7 @@ namespace SelnoRa.Framework
 
     public static string FormatDistance(double distMeter)
     {
-      if (Settings.DefaultLengthUnits == Settings.LengthUnits.Meters)
+      if (Settings.DefaultLengthUnits == Settings.LengthUnits.Meter)
       {
         // Example: 9999 m shows "9999m", 12345 m shows "12.3km", 123456 m shows "123km".
         if (distMeter < 10000)

@@ -4,7 +4,7 @@ using System.Windows.Forms;
 
 using SelnoRa;
 using SelnoRa.Framework;
-using SelnoRa.Framework.Modules;
+using static SelnoRa.Framework.Modules;
 
 namespace SelnoRa.View
 {
