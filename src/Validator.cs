@@ -34,6 +34,10 @@ namespace SelnoRa.Framework
 		{
 			get { return _helper.Status; }
 		}
+		public string Error
+		{
+			get { return _helper.Error; }
+		}
 		public string Name
 		{
 			get { return _helper.Name; }
