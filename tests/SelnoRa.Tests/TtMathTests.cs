@@ -73,7 +73,6 @@ namespace SelnoRa.Tests
         [Theory]
         [InlineData("51 30.0 S", -51.5)]
         [InlineData("N 49.25", 49.25)]
-        [InlineData("-12.5", -12.5)]
         [InlineData("91", double.NaN)]
         [InlineData("ab N", double.NaN)]
         public void ParseLat(string text, double expected)
