@@ -36,12 +36,12 @@ namespace SelnoRa.Framework
             string line;
             while ((line = scStream.ReadLine()) != null)
             {
-                line = line.Trim();
+                line = line.TrimEnd();
                 if (string.IsNullOrEmpty(line))
                     continue;
-                if (line[0] == '#')
+                if (line.TrimStart()[0] == '#')
                 {
-                    if (!NewComment(line, userData))
+                    if (!NewComment(line.TrimStart(), userData))
                         break;
                     continue;
                 }
@@ -67,7 +67,7 @@ namespace SelnoRa.Framework
         #region private
         /// <summary>
         /// Left-aligned columns start where a word starts; right-aligned ones end where a word
-        /// ends. The final offset is the line length, so offsets has one more entry than headers.
+        /// ends. The last column runs to the end of each row.
         /// </summary>
         void BuildHeaders(string headerLine)
         {
@@ -81,7 +81,7 @@ namespace SelnoRa.Framework
                 if (!tokenSpace && headerLine[ii] != ' ')
                 {
                     tokenSpace = true;
-                    if (ii != 0 && _columnType != ColumnType.RightAligned)
+                    if (headerLine.Substring(0, ii).Trim().Length != 0 && _columnType != ColumnType.RightAligned)
                     {
                         _offsets.Add(startIdx);
                         _headers.Add(headerLine.Substring(startIdx, ii - startIdx).Trim());
@@ -104,7 +104,6 @@ namespace SelnoRa.Framework
                 _offsets.Add(startIdx);
                 _headers.Add(headerLine.Substring(startIdx).Trim());
             }
-            _offsets.Add(headerLine.Length);
         }
 
         bool ReadLine(string line, object userData)
@@ -117,11 +116,12 @@ namespace SelnoRa.Framework
                 // the remainder of the line is consumed in one pass.
                 if (_columnType != ColumnType.Mixed || ii < _fixedColumnCount)
                 {
-                    int len = _offsets[ii + 1] - start;
-                    // A row shorter than a fixed column is skipped but reading continues.
-                    if (line.Length < start + len)
+                    int end = ii + 1 < _headers.Count ? _offsets[ii + 1] : line.Length;
+                    // A row that ends before a fixed column ends (the last one: before it starts)
+                    // is skipped but reading continues.
+                    if (line.Length < end || end < start)
                         return true;
-                    data.Add(line.Substring(start, len).Trim());
+                    data.Add(line.Substring(start, end - start).Trim());
                 }
                 else
                 {

@@ -83,23 +83,25 @@ namespace SelnoRa.Tests
         public void ReadsLeftAlignedColumns()
         {
             var table = new Columns(SpacedColumnReader.ColumnType.LeftAligned,
-                "# boats\nName   Sail  Dir\nAlpha  1234  090\nBo     56    180\nCut\n");
+                "# boats\nBOAT     CLASS  SAIL\nAlpha    Laser  12345\nBeta Two Topper 54321\nGamma    Laser  12\nCut\n");
 
-            Assert.Equal(new[] { "Name", "Sail", "Dir" }, table.Names);
-            Assert.Equal(2, table.Data.Count);
-            Assert.Equal(new[] { "Alpha", "1234", "090" }, table.Data[0]);
-            Assert.Equal(new[] { "Bo", "56", "180" }, table.Data[1]);
+            Assert.Equal(new[] { "BOAT", "CLASS", "SAIL" }, table.Names);
+            Assert.Equal(3, table.Data.Count);
+            Assert.Equal(new[] { "Alpha", "Laser", "12345" }, table.Data[0]);
+            Assert.Equal(new[] { "Beta Two", "Topper", "54321" }, table.Data[1]);
+            Assert.Equal(new[] { "Gamma", "Laser", "12" }, table.Data[2]);
         }
 
         [Fact]
         public void ReadsRightAlignedColumns()
         {
             var table = new Columns(SpacedColumnReader.ColumnType.RightAligned,
-                "Time   Speed  Heel\n1200     5.5    12\n1205   12.25     3\n");
+                "LAP   TIME\n  1  612.5\n 12   98.0\n");
 
-            Assert.Equal(new[] { "Time", "Speed", "Heel" }, table.Names);
-            Assert.Equal(new[] { "1200", "5.5", "12" }, table.Data[0]);
-            Assert.Equal(new[] { "1205", "12.25", "3" }, table.Data[1]);
+            Assert.Equal(new[] { "LAP", "TIME" }, table.Names);
+            Assert.Equal(2, table.Data.Count);
+            Assert.Equal(new[] { "1", "612.5" }, table.Data[0]);
+            Assert.Equal(new[] { "12", "98.0" }, table.Data[1]);
         }
 
         [Fact]
