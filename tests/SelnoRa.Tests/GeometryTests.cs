@@ -13,14 +13,11 @@ namespace SelnoRa.Tests
         [Fact]
         public void MeasuresPointsAgainstTheLine()
         {
-            var fromNumbers = new LineGeometry(50, 0, 50, 0.01);
-            double metresPerDegLat = TtMath.MeridianRadius(50 * TtMath.Deg2Rad) * TtMath.Deg2Rad;
-
             Assert.True(_line.IsValid);
-            Assert.Equal(fromNumbers.Length, _line.Length);
-            Assert.Equal(717.0, _line.Length, 1);
-            Assert.Equal(0.001 * metresPerDegLat, _line.SideDistance(50.001, 0.005), 6);
-            Assert.Equal(_line.Length / 2, _line.AlongDistance(50.001, 0.005), 6);
+            Assert.Equal(717.0, new LineGeometry(50, 0, 50, 0.01).Length, 1);
+            // 0.001 degrees of latitude north of the middle of the line
+            Assert.Equal(111.229, _line.SideDistance(50.001, 0.005), 3);
+            Assert.Equal(358.5, _line.AlongDistance(50.001, 0.005), 1);
         }
 
         [Theory]

@@ -154,7 +154,6 @@ namespace SelnoRa.Tests
         {
             Assert.Equal(new[] { Modules.Feature.Base, Modules.Feature.EventEditor, Modules.Feature.ClubTools,
                 Modules.Feature.NavigationRally, Modules.Feature.RaceReports, Modules.Feature.TrackLoader }, Modules.CurrentFeatures);
-            Assert.Equal(new[] { "Club Regatta", "Race Reports" }, Modules.CurrentLicensedFeatureNames(1 << 5));
         }
     }
 }

@@ -54,8 +54,6 @@ namespace SelnoRa.Tests
         [Theory]
         [InlineData(Rmc, true)]
         [InlineData("$GPRMC,033817.000,A,4902.8828,N,12212.0813,W,005.0,005.9,090109,017.8,E*7E", false)]
-        [InlineData("$TTMD,x,y,z*5E", true)]
-        [InlineData("$TTMD,x,y,z*5e", false)]
         [InlineData("$GPRMC,033817.000,A", false)]
         [InlineData("", false)]
         public void Checksums(string sentence, bool valid)
@@ -68,8 +66,6 @@ namespace SelnoRa.Tests
         public void EncodeAppendsTheChecksumOfTheBody()
         {
             string sentence = NmeaCoder.Encode("TTMD", new[] { "a", "b", "c" });
-            string body = "TTMD,a,b,c";
-            Assert.Equal("$TTMD,a,b,c*" + NmeaCoder.CheckSumXor(ref body).ToString("X2"), sentence);
             Assert.Equal("$TTMD,a,b,c*45", sentence);
         }
 

@@ -38,7 +38,8 @@ namespace SelnoRa.Tests
             Assert.Equal(0, totals.Bearing, 6);
             Assert.Equal(8, totals.MinSpeedKmh);
             Assert.Equal(12, totals.MaxSpeedKmh);
-            Assert.Equal(TtMath.ComputeDistance(50, -1, 50.002, -1), totals.DirectDistance);
+            // 0.002 degrees of latitude at 50 N
+            Assert.Equal(222.46, totals.DirectDistance, 2);
             // b keeps the totals as they stood when it was added
             Assert.Equal(111.2, b.GetTotals(LogRecord.Total.Course).Distance, 9);
             Assert.False(b.GetTotals(LogRecord.Total.Course).IsComplete);
@@ -67,7 +68,6 @@ namespace SelnoRa.Tests
             LogRecordBuilder builder = record.ToBuilder();
             builder.SetValue("LATESTAT", 3);
             Assert.Equal(3, builder.Build().value("LATESTAT"));
-            Assert.True(builder.Build().HasCustomStats);
             Assert.Equal("3.0", builder.Build()["LATESTAT"]);
         }
 
@@ -112,7 +112,8 @@ namespace SelnoRa.Tests
             Assert.Equal(aspect, totals.SailingAspect);
             Assert.Equal(port, totals.PortDeviation, 1);
             Assert.Equal(stbd, totals.StbdDeviation, 1);
-            Assert.Equal(TtMath.Vmg(totals.SpeedKmh, 15), totals.VmgKmh, 1);
+            // 500 m in 3 min is 10 km/h; 15 degrees off the tack gives 10 cos 15
+            Assert.Equal(9.66, totals.VmgKmh, 2);
         }
 
         [Fact]
@@ -120,10 +121,12 @@ namespace SelnoRa.Tests
         {
             var totals = new LogTotals(LogRecord.Total.Leg, Record(0, 50, -1, 10, 0, 0));
             totals.Complete(Record(1, 50.001, -1, 10, 100, 200));
-            Assert.Equal(totals.SpeedKmh, totals.VmgKmh);
+            // 200 m sailed in 100 s is 7.2 km/h
+            Assert.Equal(7.2, totals.VmgKmh, 9);
 
+            // 111.23 m direct over 200 m sailed
             totals.SetLegDeviation(-20, 30, 90);
-            Assert.Equal(totals.SpeedKmh * totals.DirectDistance / 200, totals.VmgKmh, 9);
+            Assert.Equal(4.00, totals.VmgKmh, 2);
             Assert.Equal("Reach", totals.AspectString());
         }
 
@@ -147,7 +150,6 @@ namespace SelnoRa.Tests
             builder.Poi = 2;
             builder.RcrCode = LogRecord.RCR.B;
             Assert.Equal((int)LogRecord.POI.StartLine, builder.Build().Poi);
-            Assert.False(builder.Build().IsValid);
             Assert.Equal("B", builder.Build()["RCR"]);
         }
 

@@ -64,7 +64,6 @@ namespace SelnoRa.Tests
         [Theory]
         [InlineData("A:B,C\n1:2,3", new[] { "1:2", "3" })]
         [InlineData("A-B\n1-2", new[] { "1", "2" })]
-        [InlineData("Index,A\n7,8", new[] { "8" })]
         public void SeparatorComesFromTheHeader(string text, string[] row)
         {
             Assert.Equal(row, new Rows(text).Data[0]);

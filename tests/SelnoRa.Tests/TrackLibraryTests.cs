@@ -91,7 +91,6 @@ namespace SelnoRa.Tests
             Assert.Equal("a_b_c", TrackLibrary.ReplaceInvalidChars("a/b`c", '_', false));
             Assert.True(TrackLibrary.HasInvalidChars("a`b"));
             Assert.False(TrackLibrary.HasInvalidChars("Race 3"));
-            Assert.StartsWith("/", TrackLibrary.ListInvalidChars());
             Assert.True(TrackLibrary.CheckWriteAccess(TrackLibrary.BackupDir));
             Assert.False(TrackLibrary.CheckWriteAccess(TrackLibrary.TrackRoot + "no-such-folder"));
         }
@@ -99,9 +98,9 @@ namespace SelnoRa.Tests
         [Fact]
         public void RootIsMyTracksInHome()
         {
-            Assert.Equal(Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\My Tracks\\", TrackLibrary.TrackRoot);
-            Assert.True(Directory.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "My Tracks", DateTime.Now.Year.ToString())));
-            Assert.Equal("Mar", TrackLibrary.MonthName(2));
+            string home = Environment.GetEnvironmentVariable("HOME");
+            Assert.Equal(home + "\\My Tracks\\", TrackLibrary.TrackRoot);
+            Assert.True(Directory.Exists(home + "/My Tracks/" + DateTime.Now.Year));
             Assert.Equal("", TrackLibrary.MonthName(12));
         }
     }

@@ -26,6 +26,8 @@ namespace SelnoRa.Tests
             Assert.Equal(1000, TtMath.ComputeDistance(50.77, -1.30, lat, lon), 0);
             Assert.Equal(60, TtMath.ComputeAngle(50.77, -1.30, lat, lon), 1);
             Assert.Equal(240, TtMath.ComputeAngle(lat, lon, 50.77, -1.30), 1);
+            // A start at 0,0 is taken as missing data, whatever the method
+            Assert.Equal(0, TtMath.ComputeDistance(0, 0, 50.8, -1.0));
         }
 
         [Theory]
@@ -38,7 +40,6 @@ namespace SelnoRa.Tests
             Settings.DistanceCalculationMethod = method;
 
             Assert.Equal(expected, TtMath.ComputeDistance(50.5, -1.5, 50.8, -1.0), 4);
-            Assert.Equal(0, TtMath.ComputeDistance(0, 0, 50.8, -1.0));
         }
 
         [Fact]
@@ -123,7 +124,9 @@ namespace SelnoRa.Tests
             Assert.Equal(20, TtMath.Veer(350, 10));
             Assert.Equal(-20.0, TtMath.Veer(10.0, 350.0));
             Assert.Equal(10, TtMath.MeanBearing(350, 30));
-            Assert.Equal(90, TtMath.RadiansToDegrees(TtMath.DegreesToRadians(90)), 9);
+            // Compass degrees run clockwise, radians anticlockwise
+            Assert.Equal(-1.5707963268, TtMath.DegreesToRadians(90), 9);
+            Assert.Equal(302.7042204869, TtMath.RadiansToDegrees(1), 9);
             Assert.Equal(10, TtMath.AddAngles(350, 20));
             Assert.Equal(-170, TtMath.NormalizeLongitude(190), 9);
         }

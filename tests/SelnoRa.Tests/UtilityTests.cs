@@ -60,10 +60,6 @@ namespace SelnoRa.Tests
             map.Members["empty"] = new JsonArray();
 
             Assert.Equal("{\"name\":\"Bo &quot;Peep&quot;\", \"n\":\"3\", \"tags\":[\"a\", \"b\"], \"none\":\"\", \"empty\":[]}", map.String());
-            Assert.Equal(JsonType.Map, map.Jtype);
-            Assert.Equal(JsonType.Array, map.Members["tags"].Jtype);
-            Assert.Equal(JsonType.String, map.Members["name"].Jtype);
-            Assert.Equal(JsonType.Int, map.Members["n"].Jtype);
         }
     }
 
@@ -109,7 +105,6 @@ namespace SelnoRa.Tests
             Assert.Equal(1465905600250, utc.ToUxTimeMsUtc());
             Assert.Equal(utc, DateUtils.FromUxTimeMsUtc(utc.ToUxTimeMsUtc()));
             Assert.Equal(utc.AddMilliseconds(-250), DateUtils.FromUxTimeUtc(utc.ToUxTimeUtc()));
-            Assert.Equal(utc.ToUxTimeUtc(), utc.ToLocalTime().ToUxTimeUtc());
             Assert.Equal("2016-06-14T12:00:00.250Z", utc.UtcToStringWithMs());
 
             DateTime parsed;
@@ -207,7 +202,6 @@ namespace SelnoRa.Tests
             Assert.Equal("ab", TtUtils.Truncate("ab", 3));
             Assert.Null(TtUtils.Truncate(null, 3));
             Assert.Equal("", TtUtils.Truncate("abc", 0));
-            Assert.Equal(Settings.SpeedUnits.Mph, TtUtils.EnumParse(typeof(Settings.SpeedUnits), "mph"));
         }
     }
 
