@@ -103,15 +103,16 @@ namespace SelnoRa.Framework
             // assume for now that fractional seconds must precede time zone (if time zone exists)
             int lastIndex = dtStr.Length-1;
             // Assumes two-digit hour, minute and second, so the fraction dot sits 8 characters
-            // after 'T'.
-            int fracIndex = dtStr[timeOff+8] == '.' ? timeOff+8 : -1;
+            // after 'T'; the text may end there.
+            int fracIndex = dtStr.Length > timeOff+8 && dtStr[timeOff+8] == '.' ? timeOff+8 : -1;
             // The sign is searched only from the time's end, so the date dashes are not taken as
             // an offset.
             int tzMinusIndex = dtStr.IndexOf('-', timeOff+8);
             int tzPlusIndex = dtStr.IndexOf('+', timeOff+8);
             TimeSpan addToZulu = TimeSpan.FromSeconds(0);
 
-            int endIndex = lastIndex;
+            // Without an offset or fraction the time runs to a trailing 'Z' or to the end.
+            int endIndex = dtStr[lastIndex] == 'Z' ? lastIndex : dtStr.Length;
             if (tzMinusIndex != -1)
             {
                 endIndex = tzMinusIndex;

@@ -27,8 +27,8 @@ namespace SelnoRa.Framework
         /// </summary>
         public int ProcessNoise
         {
-            // Truncates, so the default Q of 0.01 reads back as 1.
-            get { return (int)(Q.x * 100); }
+            // Rounds, so the default Q of 0.01 (a float) reads back as 1.
+            get { return (int)Math.Round(Q.x * 100); }
             set 
             {
                 int val = Math.Min(Math.Max(value, 1), 100);
@@ -38,7 +38,7 @@ namespace SelnoRa.Framework
         public int MeasurementNoise
         {
             // The default R of 0.001 reads back as 0, below the setter's minimum of 1.
-            get { return (int)(R * 100); }
+            get { return (int)Math.Round(R * 100); }
             set
             {
                 int val = Math.Min(Math.Max(value, 1), 100);
@@ -266,9 +266,8 @@ namespace SelnoRa.Framework
 
             public void Correct(double z, double R)
             {
-                // With this H only the first row counts, so S.m00 is the scalar innovation
-                // variance.
-                Mat2x2 H = new Mat2x2(1.0, 1.0, 0.0, 0.0);
+                // H measures the first state only, so S.m00 is the scalar innovation variance.
+                Mat2x2 H = new Mat2x2(1.0, 0.0, 0.0, 0.0);
                                                            // Compute the Kalman gain.
                 Mat2x2 HTranspose = H.Transposed();
                 Mat2x2 S = H.Mult(P).Mult(HTranspose).AddScalar(R);

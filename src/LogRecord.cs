@@ -294,9 +294,8 @@ namespace SelnoRa.Framework
 
         public bool HasCustomStats
         {
-            // This is also true when FirstCustomIndex is -1 and no custom stats exist, because any
-            // length is greater than -1.
-            get { return _stats.Length > StatDictionary.FirstCustomIndex; }
+            // False while FirstCustomIndex is -1 and no custom stats exist.
+            get { return StatDictionary.HasCustomStats && _stats.Length > StatDictionary.FirstCustomIndex; }
         }
 
         public bool HasLatLon

@@ -239,12 +239,12 @@ namespace SelnoRa.Framework {
         }
 
         /// <summary>
-        /// Strings longer than 19 characters are treated as full timestamps. Otherwise the position
+        /// Strings of 19 characters or more are treated as full timestamps. Otherwise the position
         /// of the separator picks the order: at position 4 it is year first, elsewhere day first.
         /// Unparsable input leaves the date unchanged, and the time of day is kept.
         /// </summary>
         public void SetDate(string dateString) {
-            if (dateString.Length > 19) {
+            if (dateString.Length >= 19) {
                 SetDateTime(dateString);
                 return;
             }
@@ -269,13 +269,12 @@ namespace SelnoRa.Framework {
                     month = Int32.Parse(dateString.Substring(sepIx + 1, dateSep - sepIx - 1));
                     year = Int32.Parse(dateString.Substring(dateSep + 1));
                 }
+                date = new DateTime(year, month, day, 0, 0, 0, DateTimeKind.Utc);
             }
             catch (Exception) {
                 return;
             }
 
-            // An out-of-range day or month throws here, outside the try block.
-            date = new DateTime(year, month, day, 0, 0, 0, DateTimeKind.Utc);
             _utc = DateUtils.AddTimeSpan(date.Date, DateUtils.GetTimeOfDay(_utc));
         }
 

@@ -230,9 +230,8 @@ namespace SelnoRa.Framework {
             _bearing = TtMath.ComputeAngle(_startLat, _startLon, record.lat, record.lon);
             _directDistance = TtMath.ComputeDistance(_startLat, _startLon, record.lat, record.lon);
 
-            // A minimum of 0 means unset, so the next speed replaces it. After a record with speed
-            // 0, the minimum is reset by the following record.
-            if (_minSpeedKmh == 0) {
+            // The first record counted sets the minimum; ComputeCustomTotals counts it afterwards.
+            if (_count == 0) {
                 _minSpeedKmh = record.speed;
             }
             else if (record.speed < _minSpeedKmh) {

@@ -115,8 +115,8 @@ namespace SelnoRa.Framework
             byte[] b = enc.GetBytes(str);
 
             // xor all bytes to get checksum
-            int sum = b[0];
-            for (int i = 1; i < b.Length; i++)
+            int sum = 0;
+            for (int i = 0; i < b.Length; i++)
             {
                 int v = b[i];
                 sum ^= v;

@@ -46,9 +46,8 @@ namespace SelnoRa.Framework
                 aWriter.WriteElementString("BackGroundColor", Settings.BackGroundColor);
                 aWriter.WriteElementString("ForeGroundColor", Settings.ForeGroundColor);
                 aWriter.WriteElementString("HandicapMode", Settings.HandicapMode.ToString());
-                // Only the Minutes component is stored, so a limit of 1 h 30 min is saved as 30
-                // and restores as 30 minutes.
-                aWriter.WriteElementString("StartExpiryMin", Settings.StartExpiryLimit.Minutes.ToString());
+                // Stored in whole minutes, so a limit of 1 h 30 min is saved as 90.
+                aWriter.WriteElementString("StartExpiryMin", ((int)Settings.StartExpiryLimit.TotalMinutes).ToString());
                 aWriter.WriteElementString("DistCalculationMethod", Settings.DefaultDistanceCalculationMethod.ToString());
                 // UseFleets is written only when true; an absent element leaves whatever value the
                 // setting already had at restore.
@@ -255,11 +254,12 @@ namespace SelnoRa.Framework
                         case "ComPort":
                             Settings.ComPort = element.InnerText;
                             break;
-                        // A parsed value is not assigned; TimeInterval changes only when the text
-                        // fails to parse, when it is set to DefaultTimeInterval.
+                        // Text that fails to parse sets DefaultTimeInterval.
                         case "TimeInterval":
                             if (!uint.TryParse(element.InnerText, out n))
                                 Settings.TimeInterval = Settings.DefaultTimeInterval;
+                            else
+                                Settings.TimeInterval = n;
                             break;
                     }
                 } 

@@ -98,6 +98,7 @@ namespace SelnoRa.Framework
                             break;
 
                         case XmlNodeType.Text:
+                        case XmlNodeType.CDATA:
                             _content += _reader.Value;
                             break;
 

@@ -57,9 +57,8 @@ namespace SelnoRa.Framework
       // have write privileges for the parent directory
       if (!InitLocalTrackRoot())
       {
-        // _rootName begins with a backslash, so Path.Combine returns it unchanged as a rooted path
-        // rather than a folder under the install directory.
-        _trackRoot = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, _rootName);
+        // _rootName's leading backslash is dropped, so the folder lies under the install directory.
+        _trackRoot = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, _rootName.Substring(1));
 
         if (!InitLocalTrackRoot())
           throw new InvalidProgramException(string.Format("Unable to create track root folder: {0}", _trackRoot));

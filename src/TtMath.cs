@@ -124,9 +124,9 @@ namespace SelnoRa.Framework
                     if (min.Length > 0)
                     {
                         double m = Double.Parse(min);
-                        // Minutes are added to the degrees before the hemisphere sign is applied.
-                        // For example, "51 30.0 S" gives -51.5.
-                        lat += m / 60.0;
+                        // Minutes take the sign of the degrees and are added before the hemisphere
+                        // sign is applied. For example, "51 30.0 S" and "-51 30.0" give -51.5.
+                        lat += (deg.StartsWith("-") ? -m : m) / 60.0;
                     }
                 }
             }
@@ -183,8 +183,8 @@ namespace SelnoRa.Framework
                     if (min.Length > 0)
                     {
                         double m = Double.Parse(min);
-                        // For example, "1 15 W" gives -(1 + 15/60) = -1.25.
-                        lon += m / 60.0;
+                        // For example, "1 15 W" and "-1 15" give -(1 + 15/60) = -1.25.
+                        lon += (deg.StartsWith("-") ? -m : m) / 60.0;
                     }
                 }
             }
@@ -995,14 +995,14 @@ namespace SelnoRa.Framework
 		public static string BearingName(int bearing)
 		{
 			// A negative bearing gives an empty name. Values above 359 are not reduced, and
-			// anything above 349 gives "N".
+			// anything from 349 gives "N".
 			if (bearing < 0)
 			{
 				return "";
 			}
 
 			// angles 22.5 deg apart, N at 0 and 360
-			if (bearing > 349)
+			if (bearing >= 349)
 			{
 				return "N";
 			}

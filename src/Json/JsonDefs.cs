@@ -35,9 +35,9 @@ namespace SelnoRa.Framework.Json {
         public JsonString(string v) {Value = v;}
         public override string String()
         {
-            // A null value is written as an empty quoted string, never as JSON null; HTML encoding
-            // turns quotes into entities.
-            string encoded = Value == null ? "" : System.Net.WebUtility.HtmlEncode(Value);
+            // A null value is written as an empty quoted string, never as JSON null; quotes,
+            // backslashes and control characters are escaped.
+            string encoded = Value == null ? "" : System.Web.HttpUtility.JavaScriptStringEncode(Value);
             return string.Format("\"{0}\"", encoded);
         }
         public override JsonType Jtype { get { return JsonType.String; } }

@@ -74,9 +74,23 @@ namespace SelnoRa.Tests
         }
 
         [Fact]
+        public void CorrectWeighsTheMeasurementOfTheFirstState()
+        {
+            var filter = new KalmanFilter(1);
+            filter.Settings = new KalmanSettings(0.01, 0.01, 1);
+            filter.Predict(1);
+            filter.Correct(10);
+            // Predicted P00 is 4.01, so the gain is 4.01 / (4.01 + R)
+            Assert.Equal(10 * 4.01 / 5.01, filter.Get(), 9);
+        }
+
+        [Fact]
         public void NoiseSettingsAreClampedAndResetTheModels()
         {
             var settings = new KalmanSettings();
+            Assert.Equal(1, settings.ProcessNoise);
+            settings.ProcessNoise = 29;
+            Assert.Equal(29, settings.ProcessNoise);
             settings.ProcessNoise = 250;
             settings.MeasurementNoise = 0;
             Assert.Equal(1.0, settings.Q.x);

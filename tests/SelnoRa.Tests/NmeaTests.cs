@@ -56,6 +56,7 @@ namespace SelnoRa.Tests
         [InlineData("$GPRMC,033817.000,A,4902.8828,N,12212.0813,W,005.0,005.9,090109,017.8,E*7E", false)]
         [InlineData("$GPRMC,033817.000,A", false)]
         [InlineData("", false)]
+        [InlineData("$*00", true)]
         public void Checksums(string sentence, bool valid)
         {
             string cmd;

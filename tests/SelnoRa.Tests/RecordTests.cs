@@ -23,8 +23,8 @@ namespace SelnoRa.Tests
         public void TotalsACourseOverItsRecords()
         {
             LogRecord a = Record(0, 50.0, -1.0, 10, 0, 0);
-            LogRecord b = Record(1, 50.001, -1.0, 12, 10, 111.2);
-            LogRecord c = Record(2, 50.002, -1.0, 8, 20, 111.2);
+            LogRecord b = Record(1, 50.001, -1.0, 0, 10, 111.2);
+            LogRecord c = Record(2, 50.002, -1.0, 12, 20, 111.2);
 
             var totals = new LogTotals(LogRecord.Total.Course, a);
             totals.Add(b);
@@ -36,7 +36,7 @@ namespace SelnoRa.Tests
             Assert.Equal(TimeSpan.FromSeconds(20), totals.Time);
             Assert.Equal(222.4 * 3.6 / 20, totals.SpeedKmh, 9);
             Assert.Equal(0, totals.Bearing, 6);
-            Assert.Equal(8, totals.MinSpeedKmh);
+            Assert.Equal(0, totals.MinSpeedKmh);
             Assert.Equal(12, totals.MaxSpeedKmh);
             // 0.002 degrees of latitude at 50 N
             Assert.Equal(222.46, totals.DirectDistance, 2);
@@ -157,6 +157,7 @@ namespace SelnoRa.Tests
         [InlineData("2016-06-14", "12:30:15")]
         [InlineData("14/06/2016", "12:30:15")]
         [InlineData("2016-06-14T12:30:15Z", "")]
+        [InlineData("2016-06-14 12:30:15", "")]
         public void BuilderSetsDateAndTimeFromText(string date, string time)
         {
             var builder = new LogRecordBuilder(0, false);
@@ -167,6 +168,15 @@ namespace SelnoRa.Tests
                 builder.SetTime(time);
             }
             Assert.Equal(new DateTime(2016, 6, 14, 12, 30, 15, 250), builder.utc);
+        }
+
+        [Fact]
+        public void BuilderKeepsTheDateForAnImpossibleDay()
+        {
+            var builder = new LogRecordBuilder(0, false);
+            builder.SetDate("2016-06-14");
+            builder.SetDate("32/06/2016");
+            Assert.Equal(new DateTime(2016, 6, 14), builder.utc.Date);
         }
     }
 }

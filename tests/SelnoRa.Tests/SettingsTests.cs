@@ -168,7 +168,7 @@ namespace SelnoRa.Tests
         public void RallySettingsReadOlderCustomColumns()
         {
             File.WriteAllText(TrackLibrary.BackupDir + "old-rally.xml",
-                "<SelnoRa><RallySettings><CustomCol ix=\"1\" enabled=\"1\">Boat</CustomCol><CustomCol ix=\"2\" enabled=\"0\">Crew</CustomCol><CustomCol>Lost</CustomCol></RallySettings></SelnoRa>");
+                "<SelnoRa><RallySettings><CustomCol ix=\"1\" enabled=\"1\">Boat</CustomCol><CustomCol ix=\"2\" enabled=\"0\"><![CDATA[Crew]]></CustomCol><CustomCol>Lost</CustomCol></RallySettings></SelnoRa>");
             var rally = new RallySettings();
             rally.ScheduleCustomCol2Enabled = true;
 

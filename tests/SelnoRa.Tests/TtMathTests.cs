@@ -73,6 +73,7 @@ namespace SelnoRa.Tests
 
         [Theory]
         [InlineData("51 30.0 S", -51.5)]
+        [InlineData("-51 30.0", -51.5)]
         [InlineData("N 49.25", 49.25)]
         [InlineData("91", double.NaN)]
         [InlineData("ab N", double.NaN)]
@@ -83,6 +84,7 @@ namespace SelnoRa.Tests
 
         [Theory]
         [InlineData("1 15 W", -1.25)]
+        [InlineData("-1 15", -1.25)]
         [InlineData("122 12.0 E", 122.2)]
         [InlineData("181", double.NaN)]
         public void ParseLon(string text, double expected)

@@ -53,13 +53,13 @@ namespace SelnoRa.Tests
         public void WritesMapsArraysStringsAndInts()
         {
             var map = new JsonMap();
-            map.Members["name"] = new JsonString("Bo \"Peep\"");
+            map.Members["name"] = new JsonString("Bo \"Peep\"\\\n");
             map.Members["n"] = new JsonInt(3);
             map.Members["tags"] = JsonArray.FromListString(new[] { "a", "b" });
             map.Members["none"] = new JsonString(null);
             map.Members["empty"] = new JsonArray();
 
-            Assert.Equal("{\"name\":\"Bo &quot;Peep&quot;\", \"n\":\"3\", \"tags\":[\"a\", \"b\"], \"none\":\"\", \"empty\":[]}", map.String());
+            Assert.Equal("{\"name\":\"Bo \\\"Peep\\\"\\\\\\n\", \"n\":\"3\", \"tags\":[\"a\", \"b\"], \"none\":\"\", \"empty\":[]}", map.String());
         }
     }
 
@@ -71,9 +71,10 @@ namespace SelnoRa.Tests
         [InlineData("2010-05-01T10:00:00+05", 5, 0, 0)]
         [InlineData("2010/05/01T10:00:00.250Z", 10, 0, 250)]
         [InlineData("2010-05-01T23:30:00-01:00", 24, 30, 0)]
+        [InlineData("2010-05-01T10:00:07", 10, 0, 7000)]
         public void IsoTextToUtc(string text, int hour, int minute, int millisecond)
         {
-            DateTime expected = new DateTime(2010, 5, 1, 0, minute, 0, millisecond, DateTimeKind.Utc).AddHours(hour);
+            DateTime expected = new DateTime(2010, 5, 1, 0, minute, 0, DateTimeKind.Utc).AddHours(hour).AddMilliseconds(millisecond);
             DateTime utc = DateUtils.DateFromDateTimeString(text);
             Assert.Equal(expected, utc);
             Assert.Equal(DateTimeKind.Utc, utc.Kind);
