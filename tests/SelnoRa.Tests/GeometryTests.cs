@@ -91,6 +91,8 @@ namespace SelnoRa.Tests
             Assert.Equal(1, settings.ProcessNoise);
             settings.ProcessNoise = 29;
             Assert.Equal(29, settings.ProcessNoise);
+            settings.MeasurementNoise = 29;
+            Assert.Equal(29, settings.MeasurementNoise);
             settings.ProcessNoise = 250;
             settings.MeasurementNoise = 0;
             Assert.Equal(1.0, settings.Q.x);
