@@ -176,8 +176,8 @@ namespace SelnoRa.Framework
                 
             if (dtUtc.Kind == DateTimeKind.Local)
             {
-                DateTime dudt = dtUtc.ToUniversalTime();
-                TimeSpan tsUx = dudt.Subtract(new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc));
+                DateTime universal = dtUtc.ToUniversalTime();
+                TimeSpan tsUx = universal.Subtract(new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc));
                 return (long) tsUx.TotalSeconds;
             }
 
@@ -196,8 +196,8 @@ namespace SelnoRa.Framework
                 
             if (dtUtc.Kind == DateTimeKind.Local)
             {
-                DateTime dudt = dtUtc.ToUniversalTime();
-                TimeSpan tsUx = dudt.Subtract(new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc));
+                DateTime universal = dtUtc.ToUniversalTime();
+                TimeSpan tsUx = universal.Subtract(new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc));
                 return (long)tsUx.TotalMilliseconds;
             }
 
