@@ -158,21 +158,21 @@ namespace SelnoRa.Framework
             // Rounds the quotient to the nearest whole number, with ties going to the even one.
             // IEEERemainder(270, 360) is 270 - 360 = -90.
             double result = x / y;
-            double resultIsOdd = System.Math.Floor(result);
-            double integerPart = result - resultIsOdd;
+            double quotient = System.Math.Floor(result);
+            double fraction = result - quotient;
 
             // Round the quotient to the nearest whole number; ties go to the even quotient.
-            if (integerPart > 0.5)
+            if (fraction > 0.5)
             {
-                ++resultIsOdd;
+                ++quotient;
             }
-            else if (integerPart == 0.5 && (resultIsOdd / 2) != System.Math.Floor(resultIsOdd / 2))
+            else if (fraction == 0.5 && (quotient / 2) != System.Math.Floor(quotient / 2))
             {
-                ++resultIsOdd;
+                ++quotient;
             }
 
             // Calculate the actual remainder using rounded result.
-            double remainder = x - (y * resultIsOdd);
+            double remainder = x - (y * quotient);
 
             // A zero remainder takes the sign of x, following IEEE.
             return (remainder != 0.0) ? remainder : CopySign(0, x);
@@ -247,10 +247,10 @@ namespace SelnoRa.Framework
             double adjustment = Remquo(x, QuarterTurn, out quarterTurns); // can do this in degrees then...
             double angleInRad = adjustment * Degree; // convert to radians...
 
-            double sinAdjustmnetInRadians = System.Math.Sin(angleInRad);
-            double cosAdjustmnetInRadians = System.Math.Cos(angleInRad);
+            double sinAdjustment = System.Math.Sin(angleInRad);
+            double cosAdjustment = System.Math.Cos(angleInRad);
 
-            AssignQuadrant(quarterTurns, sinAdjustmnetInRadians, cosAdjustmnetInRadians, out sin, out cos);
+            AssignQuadrant(quarterTurns, sinAdjustment, cosAdjustment, out sin, out cos);
 
             // Adding 0 turns -0.0 into +0.0.
             cos += 0;
@@ -266,10 +266,10 @@ namespace SelnoRa.Framework
             double adjustment = AngRound(Remquo(x, QuarterTurn, out quarterTurns) + t);
             double angleInRad = adjustment * Degree; // Convert to radians...
 
-            double sinAdjustmnetInRadians = System.Math.Sin(angleInRad);
-            double cosAdjustmnetInRadians = System.Math.Cos(angleInRad);
+            double sinAdjustment = System.Math.Sin(angleInRad);
+            double cosAdjustment = System.Math.Cos(angleInRad);
 
-            AssignQuadrant(quarterTurns, sinAdjustmnetInRadians, cosAdjustmnetInRadians, out sin, out cos);
+            AssignQuadrant(quarterTurns, sinAdjustment, cosAdjustment, out sin, out cos);
 
             cos += 0;
             sin = (sin == 0) ? CopySign(sin, x) : sin; // zero takes the sign of x.
@@ -277,9 +277,8 @@ namespace SelnoRa.Framework
 
         private static void AssignQuadrant(int quarterTurns, double sin, double cos, out double sinOut, out double cosOut)
         {
-            // The cast to uint before masking keeps negative turn counts correct. -1 & 3 = 3,
-            // which is 270 degrees.
-            switch ((uint)quarterTurns & 3)
+            // Masking keeps negative turn counts correct. -1 & 3 = 3, which is 270 degrees.
+            switch (quarterTurns & 3)
             {
                 case 0:
                     sinOut = sin; cosOut = cos;
