@@ -32,7 +32,7 @@ namespace SelnoRa.Framework
             set 
             {
                 int val = Math.Min(Math.Max(value, 1), 100);
-                Q.x = Q.y = val / ((float)100);
+                Q.x = Q.y = val / 100f;
             }
         }
         public int MeasurementNoise
@@ -42,7 +42,7 @@ namespace SelnoRa.Framework
             set
             {
                 int val = Math.Min(Math.Max(value, 1), 100);
-                R = val / ((double)100);
+                R = val / 100.0;
             }
         }
         
@@ -281,9 +281,9 @@ namespace SelnoRa.Framework
                 double error = z - x[0];
                 x = x.Add(KVec.MultScalar(error));
 
-                Mat2x2 KmH = new Mat2x2(1.0, 0.0, 0.0, 1.0);
+                Mat2x2 identity = new Mat2x2(1.0, 0.0, 0.0, 1.0);
                 // P is updated as (I - K H) P.
-                P = KmH.Subtract(K.Mult(H)).Mult(P);
+                P = identity.Subtract(K.Mult(H)).Mult(P);
             }
 
             public void Reset()
