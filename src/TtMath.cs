@@ -345,13 +345,13 @@ namespace SelnoRa.Framework
                 return ComputeHaversineDistance(rmean, startLat, startLon, stopLat, stopLon);
 			}
 
-			//Select Alghortithm
-			double angleFromNorth = lon * Math.Cos(meanLat);
-			double temp = deltaLat * deltaLat + angleFromNorth * angleFromNorth;
+			//Select Algorithm
+			double scaledDeltaLon = lon * Math.Cos(meanLat);
+			double separationSquared = deltaLat * deltaLat + scaledDeltaLon * scaledDeltaLon;
 			// The comparison is in degrees squared, using cos(mean latitude) to scale longitude.
 			// Separations below about 0.45 degrees use the equirectangular formula and larger ones
 			// use haversine.
-			if (temp <= EquirectangularLimitSquared)
+			if (separationSquared <= EquirectangularLimitSquared)
 			{
 				return ComputeEquirectangularDistance(rmean, startLat, startLon, stopLat, stopLon);
 			}
@@ -383,11 +383,11 @@ namespace SelnoRa.Framework
             }
             // The weights are the squared north and east components as fractions of the total, so
             // pure north travel uses the meridian radius alone.
-            double fx = yHeight * yHeight / total;
-            double fy = xHeight * xHeight / total;
+            double northWeight = yHeight * yHeight / total;
+            double eastWeight = xHeight * xHeight / total;
             
             // weight the radii and compute mean
-            return 1.0 / (fx / meridian + fy / normal);
+            return 1.0 / (northWeight / meridian + eastWeight / normal);
         }
         /// <summary>
         /// Radius normal to surface in meridian direction at a given latitude
@@ -455,12 +455,12 @@ namespace SelnoRa.Framework
                 deltaLon) * Deg2Rad;
         	
 			// These are the sine values of half the angles, which the next step squares.
-			double sinSqDeltaLat = Math.Sin(deltaLat * 0.5);
-			double sinSqDeltaLon = Math.Sin(lonRad * 0.5);
+			double sinHalfDeltaLat = Math.Sin(deltaLat * 0.5);
+			double sinHalfDeltaLon = Math.Sin(lonRad * 0.5);
         
 			//Compute Haversine Formula.
-			double a = sinSqDeltaLat * sinSqDeltaLat + Math.Cos(latARad) * 
-                Math.Cos(latBRad) * (sinSqDeltaLon * sinSqDeltaLon);
+			double a = sinHalfDeltaLat * sinHalfDeltaLat + Math.Cos(latARad) * 
+                Math.Cos(latBRad) * (sinHalfDeltaLon * sinHalfDeltaLon);
 			// atan2 keeps the central angle accurate for near-antipodal points where a is close to
 			// 1.
 			double c = 2 * Math.Atan2(Math.Sqrt(a), Math.Sqrt(1-a));
@@ -559,8 +559,8 @@ namespace SelnoRa.Framework
             {
                 // result is negative if for some reason its outside 180 to -180
                 double azi;
-                double maxAzi;
-                Geodesic.Inverse(startLat, startLon, stopLat, stopLon, out azi, out maxAzi);
+                double azi2;
+                Geodesic.Inverse(startLat, startLon, stopLat, stopLon, out azi, out azi2);
                 if (azi < 0.0)
                 {
                     // The geodesic azimuth runs from -180 to 180 and is shifted into 0 to 360.
@@ -760,13 +760,12 @@ namespace SelnoRa.Framework
 			double radLat = refLat * Deg2Rad;
 
 			// Use a two-step iterative formula for improved accuracy at long distance.
-        	double radOffset = offsetMeter / (MeridianRadius(radLat) * Deg2Rad);
+        	double degOffset = offsetMeter / (MeridianRadius(radLat) * Deg2Rad);
         
-        	// radOffset is in degrees despite its name, so half of it is added to refLat before
-        	// converting to radians.
-        	double halfDegs = (refLat + radOffset * 0.5) * Deg2Rad; // r_offset is in degrees! 
+        	// Half of the first estimate is added to refLat before converting to radians.
+        	double midLatRad = (refLat + degOffset * 0.5) * Deg2Rad;
         	// The radius is recomputed at the mid latitude for a second, more accurate estimate.
-        	return (offsetMeter / (MeridianRadius(halfDegs) * Deg2Rad));
+        	return (offsetMeter / (MeridianRadius(midLatRad) * Deg2Rad));
         }
         /// <summary>
         /// Returns the Longitude offset for a given offsetDistance
