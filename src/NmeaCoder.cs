@@ -18,7 +18,7 @@ namespace SelnoRa.Framework
             sb.Append(cmd);
 
             // The checksum always uses upper-case hex, because Decode compares the text exactly.
-            AppendCksum(ref sb);
+            AppendCksum(sb);
 
             return sb.ToString();
         }
@@ -37,7 +37,7 @@ namespace SelnoRa.Framework
                 sb.Append(p);
             }
 
-            AppendCksum(ref sb);
+            AppendCksum(sb);
 
             return sb.ToString();
         }
@@ -97,7 +97,7 @@ namespace SelnoRa.Framework
             return true;
         }
 
-        private static void AppendCksum(ref StringBuilder sb)
+        private static void AppendCksum(StringBuilder sb)
         {
             sb.Append('*');
 
@@ -118,8 +118,7 @@ namespace SelnoRa.Framework
             int sum = 0;
             for (int i = 0; i < b.Length; i++)
             {
-                int v = b[i];
-                sum ^= v;
+                sum ^= b[i];
             }
             return (byte)sum;
         }

@@ -37,8 +37,7 @@ namespace SelnoRa.Framework
             words[6] = TtMath.SpeedKnots(record.speed).ToString("F3", TtMath.NumberFormat);
             words[8] = record.utc.ToString("ddMMyy", TtMath.DateTimeFormat);
 
-            string sentence = NmeaCoder.Encode("GPRMC", words);
-            return sentence;
+            return NmeaCoder.Encode("GPRMC", words);
         }
 
         public static string EncodeStatDef(StatDictionary.StatDef def)
@@ -54,8 +53,7 @@ namespace SelnoRa.Framework
             words[7] = def.Format;
             words[8] = def.DefaultValue.ToString("F8", TtMath.NumberFormat);
 
-            string sentence = NmeaCoder.Encode("TTDEF", words);
-            return sentence;
+            return NmeaCoder.Encode("TTDEF", words);
         }
 
         public static string EncodeCustomStats(List<StatDictionary.StatDef> tagList, LogRecord record)
@@ -89,9 +87,7 @@ namespace SelnoRa.Framework
                     words[def.TimeIndex] = record.utc.ToString("HHmmss.fff", TtMath.DateTimeFormat);
             }
 
-            string sentence = NmeaCoder.Encode(tagList[0].TagName, words); // Tag the message per the first tag . . .
-
-            return sentence;
+            return NmeaCoder.Encode(tagList[0].TagName, words); // Tag the message per the first tag . . .
         }
 
         public static string EncodeMetaData(string name, string details, string color)
@@ -107,8 +103,7 @@ namespace SelnoRa.Framework
             color = color.Replace(',', '-');
             string[] words = {name, details, color};
 
-            string sentence = NmeaCoder.Encode("TTMD", words);
-			return sentence;
+            return NmeaCoder.Encode("TTMD", words);
         }
 	}
 }
