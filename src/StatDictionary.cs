@@ -294,9 +294,6 @@ namespace SelnoRa.Framework
             if (!def.InUse)
             {
                 def.InUse = true;
-                // StatDef is a class, so this write back into the dictionary changes nothing; the
-                // assignment above already updates the shared instance.
-                _defs[key] = def;
             }
         }
     }
