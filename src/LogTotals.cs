@@ -158,7 +158,7 @@ namespace SelnoRa.Framework {
                 case Aspect.Run:
                     return "Run";
                 default:
-                    return string.Empty; ;
+                    return string.Empty;
             }
         }
         public double PortDeviation

@@ -23,18 +23,18 @@ namespace SelnoRa.Framework
     {
       // Localised short month names indexed 0 to 11; month folders are named with the same "MMM"
       // format, so they must match the culture used when the folders were created.
-      _months[0] = new DateTime(2000, 1, 1).ToString(("MMM"));
-      _months[1] = new DateTime(2000, 2, 1).ToString(("MMM"));
-      _months[2] = new DateTime(2000, 3, 1).ToString(("MMM"));
-      _months[3] = new DateTime(2000, 4, 1).ToString(("MMM"));
-      _months[4] = new DateTime(2000, 5, 1).ToString(("MMM"));
-      _months[5] = new DateTime(2000, 6, 1).ToString(("MMM"));
-      _months[6] = new DateTime(2000, 7, 1).ToString(("MMM"));
-      _months[7] = new DateTime(2000, 8, 1).ToString(("MMM"));
-      _months[8] = new DateTime(2000, 9, 1).ToString(("MMM"));
-      _months[9] = new DateTime(2000, 10, 1).ToString(("MMM"));
-      _months[10] = new DateTime(2000, 11, 1).ToString(("MMM"));
-      _months[11] = new DateTime(2000, 12, 1).ToString(("MMM"));
+      _months[0] = new DateTime(2000, 1, 1).ToString("MMM");
+      _months[1] = new DateTime(2000, 2, 1).ToString("MMM");
+      _months[2] = new DateTime(2000, 3, 1).ToString("MMM");
+      _months[3] = new DateTime(2000, 4, 1).ToString("MMM");
+      _months[4] = new DateTime(2000, 5, 1).ToString("MMM");
+      _months[5] = new DateTime(2000, 6, 1).ToString("MMM");
+      _months[6] = new DateTime(2000, 7, 1).ToString("MMM");
+      _months[7] = new DateTime(2000, 8, 1).ToString("MMM");
+      _months[8] = new DateTime(2000, 9, 1).ToString("MMM");
+      _months[9] = new DateTime(2000, 10, 1).ToString("MMM");
+      _months[10] = new DateTime(2000, 11, 1).ToString("MMM");
+      _months[11] = new DateTime(2000, 12, 1).ToString("MMM");
 
       // A registry override takes precedence; a trailing backslash is ensured because later paths
       // are built by plain string concatenation.
@@ -369,8 +369,7 @@ namespace SelnoRa.Framework
       eventPath.Append(secFolder); eventPath.Append("\\");
       eventPath.Append(eventFolder);
 
-      string f = eventPath.ToString();
-      DeleteEvent(f);
+      DeleteEvent(eventPath.ToString());
     }
 
     public static void DeleteEvent(string eventPath)
